@@ -54,7 +54,7 @@ namespace DreadRifts
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RiftAssets.Register;
 // Reset the client before the server, then remove every patch this plugin applied.
-if (Client!=null) Client.Reset();if(Server!=null) Server.Reset();harmony?.UnpatchSelf();Instance=null;
+if (Client!=null) Client.Reset();if(Server!=null) Server.Reset();harmony?.UnpatchAll(Guid);Instance=null;
         }
     }
 }

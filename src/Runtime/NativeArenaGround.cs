@@ -93,7 +93,7 @@ namespace DreadRifts.Runtime
             var point = RiftWire.Vec(site.Checkpoint);
             // The checkpoint must sit 1.2 above the floor, within 1. For example, a floor at y 10
             // accepts checkpoints strictly between 10.2 and 12.2.
-            return BiomeTerrain.TryFloor(point, out var actual, quickLoad: false)
+            return BiomeTerrain.TryFloor(point, out var actual, checkObstacles: false)
                 && Mathf.Abs(actual.y + 1.2f - point.y) < 1f;
         }
 
@@ -125,7 +125,7 @@ namespace DreadRifts.Runtime
                 if (x * x + z * z > 576) continue;
                 // An unloaded or missing floor counts as not level, which keeps the teleport hold
                 // active.
-                if (!BiomeTerrain.TryFloor(origin + new Vector3(x, 0f, z), out var floor, quickLoad: false)) return false;
+                if (!BiomeTerrain.TryFloor(origin + new Vector3(x, 0f, z), out var floor, checkObstacles: false)) return false;
                 if (Math.Abs(floor.y - origin.y) > 0.35f) return false;
             }
             return true;

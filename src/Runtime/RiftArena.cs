@@ -358,6 +358,17 @@ internal static class ArenaSpectator {
 		}
 	}
 
+	[HarmonyLib.HarmonyPatch(typeof(Player), "OnDeath")]
+	static class Death {
+		// The local player's death inside a trial starts the spectator view and is reported to
+		// the server.
+		static void Prefix(Player __instance) {
+			if (__instance != Player.m_localPlayer || Client?.InTrial != true) return;
+			Begin(__instance);
+			Client.Send("death");
+		}
+	}
+
 	[HarmonyLib.HarmonyPatch(typeof(Hud), "UpdateBlackScreen")]
 	static class DeathScreen {
 		static bool Prefix(Hud __instance) {
