@@ -25,10 +25,10 @@ namespace DreadRifts.Core {
       StageDefinition stage=StageCatalog.Stages[run.Stage];
       bool growing=UsesGrowingRounds(run);
       int total=StageCatalog.EnemyBudget(run.Level,run.BattleRoster.Count,run.Difficulty);
-      // Legacy budget: level 3 gives base 7. A difficulty other than Veteran or Infernal scales by
+      // Legacy budget: level 3 gives base 7. Easy scales by 0.8, Infernal by 6 and Veteran by
       // 3, and a roster of 2 by 1.6, so 33.6 rounds up to 34.
       if(!growing)total=Math.Max(1,(int)Math.Ceiling((run.Level==10?8:4+run.Level)*
-          (run.Difficulty==Difficulty.Veteran?0.8:run.Difficulty==Difficulty.Infernal?6:3)*
+          (run.Difficulty==Difficulty.Easy?0.8:run.Difficulty==Difficulty.Infernal?6:3)*
           (1+0.6*(run.BattleRoster.Count-1))));
       // The split spreads the remainder over early waves. For 10 enemies in 3 waves, counts are 4,
       // 3, 3 and before is 0, 4, 7.

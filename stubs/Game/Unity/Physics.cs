@@ -19,7 +19,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.GetComponentInParent<Rigidbody>() : null;
     }
 
     public class Collider : Component
@@ -178,12 +177,10 @@ namespace UnityEngine
 
     public static class Physics
     {
-        static readonly bool queriesHitTriggers = true;
-
         static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)
         {
-            var withTriggers = triggers == QueryTriggerInteraction.Collide || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            return Engine.Find<Collider>(false).Where(c => c.enabled && (withTriggers || !c.isTrigger) && (layerMask & (1 << c.gameObject.layer)) != 0);
+            // Triggers are hit unless the query ignores them.
+            return Engine.Find<Collider>(false).Where(c => c.enabled && (triggers != QueryTriggerInteraction.Ignore || !c.isTrigger) && (layerMask & (1 << c.gameObject.layer)) != 0);
         }
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = -1,
