@@ -89,6 +89,19 @@ namespace UnityEngine
     {
         public Vector3 center, size = Vector3.one;
         internal override Bounds LocalBox => new Bounds(center, size);
+
+        // The capsule's box is taken into the box's own turned frame, so a turned box blocks only
+        // what it covers rather than its whole world box.
+        public override bool CapsuleTest(Vector3 a, Vector3 b, float radius)
+        {
+            var turn = Quaternion.Inverse(transform.rotation);
+            var middle = transform.TransformPoint(center);
+            var capsule = new Bounds(turn * (a - middle), Vector3.zero);
+            capsule.Encapsulate(turn * (b - middle));
+            capsule.extents += new Vector3(radius, radius, radius);
+            var scale = transform.lossyScale;
+            return capsule.Intersects(new Bounds(Vector3.zero, Vector3.Scale(size, new Vector3(Math.Abs(scale.x), Math.Abs(scale.y), Math.Abs(scale.z)))));
+        }
     }
 
     public sealed class SphereCollider : Collider

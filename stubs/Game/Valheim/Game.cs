@@ -24,7 +24,12 @@ public class Game : MonoBehaviour
 
     private void Update()
     {
-        if (!m_respawnWait || !ZNetScene.instance.IsAreaReady(m_spawnPoint)) return;
+        if (!m_respawnWait) return;
+        // While it waits, the game loads the spawn area itself, whatever point is kept loaded.
+        Vector2s zone = ZoneSystem.GetZone(m_spawnPoint);
+        for (int x = -1; x <= 1; x++)
+            for (int y = -1; y <= 1; y++) ZoneSystem.instance.PokeLocalZone(new Vector2s(zone.x + x, zone.y + y));
+        if (!ZNetScene.instance.IsAreaReady(m_spawnPoint)) return;
         m_respawnWait = false;
         m_requestRespawn = false;
         if (Player.m_localPlayer) Player.m_localPlayer.Respawn(m_spawnPoint);

@@ -54,7 +54,7 @@ public class ZoneSystem : MonoBehaviour
     private bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains((zone.x, zone.y));
 
     // Loads the zone now and keeps it loaded for a while.
-    private void PokeLocalZone(Vector2s zone)
+    internal void PokeLocalZone(Vector2s zone)
     {
         m_pokes[(zone.x, zone.y)] = Time.time + PokeSeconds;
         if (!IsZoneLoaded(zone)) LoadZone((zone.x, zone.y));
