@@ -17,23 +17,6 @@ namespace DreadRifts.Tests
         // Another mod's extra inventory, there only while a test sets it.
         private static IEnumerable<Inventory> Backpack(Player player) => backpack == null ? null : new[] { backpack };
 
-        /// <summary>
-        /// Walks into the green circle from just outside it until the countdown starts the level.
-        /// A teleport the server sees in flight leaves the player unarmed, so the step is repeated.
-        /// </summary>
-        internal static void StartLevel(Session session)
-        {
-            Assert.True(session.WaitFor(() => Session.Field(Plugin.Instance.Client, "destination") == null, 8));
-            Position circle = ArenaSites.Current(session.Run).ReadyCircle;
-            for (int i = 0; i < 5 && !session.Own.Ready && session.Run.Phase != RunPhase.Combat; i++)
-            {
-                session.Do(FormattableString.Invariant($"goto {circle.X + 4.5f} {circle.Y + .3f} {circle.Z}"), "wait 0.3",
-                    FormattableString.Invariant($"goto {circle.X} {circle.Y + .3f} {circle.Z}"));
-                session.WaitFor(() => session.Own.Ready, 1);
-            }
-            Assert.True(session.WaitFor(() => session.Run.Phase == RunPhase.Combat, 5));
-        }
-
         private static IEnumerable<EnemyRecord> Spawned(RunState run)
             => run.Enemies.Where(x => !x.Dead && RiftWire.Find(x.NetworkId) is ZDO zdo && ZNetScene.instance.FindInstance(zdo)).ToArray();
 
@@ -45,7 +28,7 @@ namespace DreadRifts.Tests
             using (var session = Session.InArena())
             {
                 RunState run = session.Run;
-                StartLevel(session);
+                Trial.Start(session);
                 string held = null;
                 DateTime end = DateTime.UtcNow.AddSeconds(40);
                 while (run.Phase == RunPhase.Combat && DateTime.UtcNow < end)
