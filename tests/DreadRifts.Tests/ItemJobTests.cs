@@ -18,7 +18,7 @@ namespace DreadRifts.Tests
         private static IEnumerable<Inventory> Backpack(Player player) => backpack == null ? null : new[] { backpack };
 
         private static IEnumerable<EnemyRecord> Spawned(RunState run)
-            => run.Enemies.Where(x => !x.Dead && RiftWire.Find(x.NetworkId) is ZDO zdo && ZNetScene.instance.FindInstance(zdo)).ToArray();
+            => run.Enemies.Where(x => !x.Dead && Trial.Body(x)).ToArray();
 
         private static T[] All<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DreadRifts.Core;
 using DreadRifts.Runtime;
 using UnityEngine;
@@ -174,7 +173,7 @@ namespace DreadRifts.Tests
 
                 // The server prepared a withdrawal whose reply never reached the character.
                 Warehouse.PrepareWithdrawal(run, session.Own.PlayerId, "lost", "stone", RiftWire.Now, "");
-                typeof(RiftClient).GetField("nextHello", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Plugin.Instance.Client, 0f);
+                Trial.Set(Plugin.Instance.Client, "nextHello", 0f);
                 Assert.True(session.WaitFor(() => run.Transfers.Last().Phase == TransferPhase.Cancelled, 3));
                 Assert.Equal("", run.Warehouse.Single().ReservedBy);
             }
