@@ -150,12 +150,12 @@ namespace DreadRifts.Runtime {
                 if (center != null) transform.position = RiftWire.Vec(center) + Vector3.up * 0.12f;
                 Color color = action == CircleAction.Start ? new Color(0.25f, 1f, 0.58f, 1f) : Violet;
                 // Strokes are recoloured only on a mode change. Each keeps its own alpha so the
-                // halo stays translucent.
+                // halo stays translucent; the gold strokes keep their gold.
                 if (action != lastMode && visual) {
                     foreach (LineRenderer line in visual.GetComponentsInChildren<LineRenderer>()) {
                         Color stroke = color;
                         stroke.a = line.startColor.a;
-                        line.startColor = line.endColor = stroke;
+                        if (line.startColor != Gold) line.startColor = line.endColor = stroke;
                     }
                 }
                 lastMode = action;

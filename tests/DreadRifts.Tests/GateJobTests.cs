@@ -183,6 +183,11 @@ namespace DreadRifts.Tests
                 ItemDrop.ItemData key = RiftAssets.FindKey(Player.m_localPlayer, id), forged = key.Clone();
                 forged.m_customData[RiftAssets.GrantKey] = id + ":9:0";
                 Assert.Equal("Врата не найдены.", Ask("gate_view", "1/2"));
+                // An unstamped gate is not the gate of an empty id.
+                ZDO door = session.GateObject;
+                door.Set("dr_gate_id", "");
+                Assert.Equal("Врата не найдены.", Ask("gate_view", ""));
+                door.Set("dr_gate_id", id);
                 Assert.Equal("Неизвестная сложность.", Ask("open_gate", id, key, 3));
                 Assert.Equal("Нужен ключ, выпавший у этих врат.", Ask("open_gate", id, forged));
                 Assert.Equal("Нужен ключ именно от этих врат.", Ask("open_gate", id));
