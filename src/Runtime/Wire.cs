@@ -69,7 +69,7 @@ namespace DreadRifts.Runtime {
     }
     public static ZDO FindGate(string id){
       int prefab="DreadRifts_Gate".GetStableHashCode();
-      var stamped=NetworkObjects().FirstOrDefault(x=>x.GetPrefab()==prefab&&!string.IsNullOrEmpty(id)&&x.GetString("dr_gate_id","")==id);
+      var stamped=string.IsNullOrEmpty(id)?null:NetworkObjects().FirstOrDefault(x=>x.GetPrefab()==prefab&&x.GetString("dr_gate_id","")==id);
       if(stamped!=null)return stamped;
       ZDO zdo=Find(id);
       return zdo!=null&&zdo.GetPrefab()==prefab?zdo:null;
