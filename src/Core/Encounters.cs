@@ -27,7 +27,7 @@ namespace DreadRifts.Core {
       int total=StageCatalog.EnemyBudget(run.Level,run.BattleRoster.Count,run.Difficulty);
       // Legacy budget: level 3 gives base 7. Easy scales by 0.8, Infernal by 6 and Veteran by
       // 3, and a roster of 2 by 1.6, so 33.6 rounds up to 34.
-      if(!growing)total=Math.Max(1,(int)Math.Ceiling((run.Level==10?8:4+run.Level)*
+      if(!growing)total=Math.Max(1,(int)Math.Ceiling((run.Level==Expedition.LevelsPerStage?8:4+run.Level)*
           (run.Difficulty==Difficulty.Easy?0.8:run.Difficulty==Difficulty.Infernal?6:3)*
           (1+0.6*(run.BattleRoster.Count-1))));
       // The split spreads the remainder over early waves. For 10 enemies in 3 waves, counts are 4,
@@ -35,18 +35,18 @@ namespace DreadRifts.Core {
       int waves=StageCatalog.Waves(run.Level), minimum=total/waves, remainder=total%waves;
       int count=minimum+(wave<=remainder?1:0),before=minimum*(wave-1)+Math.Min(wave-1,remainder);
       // before+index indexes all waves together, so the level table needs at least total entries.
-      int[] counterWheel=StageCatalog.EnemyLevels(run.Level,total,run.Seed^run.Stage*73856093^run.Level*19349663^run.Attempt*83492791);
+      int[] levels=StageCatalog.EnemyLevels(run.Level,total,run.Seed^run.Stage*73856093^run.Level*19349663^run.Attempt*83492791);
       uint state=(uint)(run.Seed^run.Stage*73856093^run.Level*19349663^run.Attempt*83492791)^
-          (uint)((long)wave*2654435761L);
+          (uint)(wave*2654435761L);
       if(state==0)state=0x6D2B79F5;
       List<SpawnPlan> plans=new List<SpawnPlan>();
       // Ids depend only on run, stage, level, attempt, wave and index, so a retry recreates the
       // same ids.
       string prefix=run.Id+":"+run.Stage+":"+run.Level+":"+run.Attempt+":"+wave+":";
       // The level 10 boss is added on wave 1 on top of that wave's count.
-      if(run.Level==10&&wave==1)plans.Add(new SpawnPlan{Id=prefix+"boss",Prefab=stage.BossPrefab,Boss=true});
+      if(run.Level==Expedition.LevelsPerStage&&wave==1)plans.Add(new SpawnPlan{Id=prefix+"boss",Prefab=stage.BossPrefab,Boss=true});
       for(int index=0;index<count;index++){
-        int eliteChance=run.Level==10?35:Math.Max(0,(run.Level-2)*6);
+        int eliteChance=run.Level==Expedition.LevelsPerStage?35:Math.Max(0,(run.Level-2)*6);
         // Some branches draw from the generator and others don't. Reordering them shifts every
         // later prefab choice.
         bool elite=growing?Next(ref state)%100<eliteChance||(run.Level>=7&&
@@ -55,7 +55,7 @@ namespace DreadRifts.Core {
             run.Level<=3?wave==waves&&index==0:Next(ref state)%5==0;
         string[] pool=elite?stage.Elites:stage.Enemies;
         plans.Add(new SpawnPlan{Id=prefix+index,Prefab=pool[Next(ref state)%pool.Length],Elite=elite,
-              Level=growing?counterWheel[before+index]:elite?(run.Level>=7&&
+              Level=growing?levels[before+index]:elite?(run.Level>=7&&
               run.Difficulty==Difficulty.Infernal?3:2):1});
       }
       return plans.ToArray();
@@ -74,7 +74,7 @@ namespace DreadRifts.Core {
           "Unknown reward material.");
       // Material 2 bases at 3 and the others at 6. After the difficulty factor there is never less
       // than 1.
-      return Math.Max(1,(int)Math.Round((double)((materialIndex==2?3:6)*StageCatalog.RewardFactor(run.Difficulty))));
+      return Math.Max(1,(int)Math.Round((materialIndex==2?3:6)*StageCatalog.RewardFactor(run.Difficulty)));
     }
   }
 }

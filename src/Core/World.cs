@@ -240,10 +240,10 @@ namespace DreadRifts.Core
 
     public sealed class PartyCircle
     {
-        public const long CountdownMs = 3000;
         /// <summary>
         /// After every present, connected member is ready, the action fires 3000 ms later.
         /// </summary>
+        public const long CountdownMs = 3000;
         public const float Radius = NextLevelCircle.Radius;
         private string token = "";
         private string roster = "";
@@ -297,8 +297,8 @@ namespace DreadRifts.Core
                 EndsAtMs = 0;
                 fired = false;
             }
-            var playerIds = run.Members.Where(m => m.Present && m.Connected).OrderBy(m => m.PlayerId).ToArray();
-            var currentRoster = string.Join(",", playerIds.Select(m => m.PlayerId + ":" + m.Dead));
+            var party = run.Members.Where(m => m.Present && m.Connected).OrderBy(m => m.PlayerId).ToArray();
+            var currentRoster = string.Join(",", party.Select(m => m.PlayerId + ":" + m.Dead));
             // Any join, leave, death or respawn restarts the countdown.
             if (currentRoster != roster)
             {
@@ -323,8 +323,8 @@ namespace DreadRifts.Core
                 member.Ready = inside && armed.Contains(member.PlayerId) && presence.Eligible;
             }
             // A dead present member is never ready, so that member holds the countdown at zero.
-            if (!enabled || circle.Length == 0 || playerIds.Length == 0 ||
-                playerIds.Any(m => !m.Ready)) EndsAtMs = 0;
+            if (!enabled || circle.Length == 0 || party.Length == 0 ||
+                party.Any(m => !m.Ready)) EndsAtMs = 0;
             else if (!fired && EndsAtMs == 0) EndsAtMs = checked(now + CountdownMs);
             run.CircleEndsAtMs = EndsAtMs;
             // fired lets the action return only once per token.
