@@ -145,8 +145,8 @@ internal sealed class ArenaPortals : UnityEngine.MonoBehaviour
 			: ZNet.instance && ZNet.instance.IsServer() ? run.PortalClockMs
 			: PortalWaves.PredictClock(run, Plugin.Instance.Client.ServerNow);
 		// With no run or an intensity of 0, no portal is active and all effects go dark.
-		EnemyRecord action = run == null || intensity <= 0f ? null : PortalWaves.ActiveGroup(run, clock);
-		int portal = action?.PortalIndex ?? -1;
+		EnemyRecord group = run == null || intensity <= 0f ? null : PortalWaves.ActiveGroup(run, clock);
+		int portal = group?.PortalIndex ?? -1;
 
 		if (portal != ActivePortal)
 		{
@@ -168,15 +168,15 @@ internal sealed class ArenaPortals : UnityEngine.MonoBehaviour
 		}
 		if (portal < 0) return;
 
-		float elapsed = (clock - action.PortalOpensAtMs) / 1000f;
-		// Ramp rises from 0.2 to 1 over the first 2 s. Against fades to 0 over the last 0.65 s.
-		// For example, at 1 s into a 5 s group, ramp is 0.6 and against is 1. Pulse swings between
+		float elapsed = (clock - group.PortalOpensAtMs) / 1000f;
+		// Ramp rises from 0.2 to 1 over the first 2 s. Fade falls to 0 over the last 0.65 s.
+		// For example, at 1 s into a 5 s group, ramp is 0.6 and fade is 1. Pulse swings between
 		// 0.8 and 1.
 		float ramp = UnityEngine.Mathf.Lerp(.2f, 1f, UnityEngine.Mathf.Clamp01(elapsed / 2f));
-		float against = UnityEngine.Mathf.Clamp01((PortalWaves.Duration(action) / 1000f - elapsed)
+		float fade = UnityEngine.Mathf.Clamp01((PortalWaves.Duration(group) / 1000f - elapsed)
 			/ 0.65f);
 		float pulse = .9f + .1f * UnityEngine.Mathf.Sin(elapsed * 8f);
-		float current = ramp * against * pulse * intensity;
+		float current = ramp * fade * pulse * intensity;
 		lights[portal].intensity = 3.2f * current;
 		surfaceColour.SetColor("_Color",
 			UnityEngine.Color.Lerp(UnityEngine.Color.black, new UnityEngine.Color(.13f, .012f, .22f, 1f),
@@ -186,7 +186,7 @@ internal sealed class ArenaPortals : UnityEngine.MonoBehaviour
 		{
 			UnityEngine.ParticleSystem.EmissionModule emission = particles[portal][particleIndex].emission;
 			// Emission follows ramp and fade but not the pulse.
-			emission.rateOverTimeMultiplier = emissionRates[portal][particleIndex] * ramp * against * intensity;
+			emission.rateOverTimeMultiplier = emissionRates[portal][particleIndex] * ramp * fade * intensity;
 		}
 	}
 }

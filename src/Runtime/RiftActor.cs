@@ -61,7 +61,7 @@ internal sealed class RiftActor : MonoBehaviour {
   if(!initialized)Initialize();
   if(!View.IsOwner())return;
   if(RunId.Length>0){
-   var _=State;bool paused=Paused;
+   bool paused=Paused;
    // The rigidbody is switched only when the pause state changes, not every frame.
    if(body&&frozen!=paused){body.isKinematic=paused;frozen=paused;}
    if(paused)return;
@@ -83,10 +83,10 @@ internal sealed class RiftActor : MonoBehaviour {
   }
   if(RunId.Length>0){
    var state=State;
-   var live=ArenaRuntime.Find(RunId,transform.position);
+   var arena=ArenaRuntime.Find(RunId,transform.position);
    // The run has a checkpoint but no arena is loaded here. The actor rebuilds the arena, moves to
    // spawn point 0 with zero velocity and skips the rest of this tick.
-   if(state!=null&&live==null&&state.HasCheckpoint){
+   if(state!=null&&arena==null&&state.HasCheckpoint){
     if(!ArenaRuntime.TryEnsure(state,out var restored))return;
     var point=restored.SpawnPoint(0);transform.position=point;
     if(body){body.position=point;body.linearVelocity=Vector3.zero;}
@@ -96,7 +96,7 @@ internal sealed class RiftActor : MonoBehaviour {
    // geometry with a margin of 5. It continues only if the roster lists it right after the
    // request.
    if(state!=null&&!state.Enemies.Any(x=>x.Id==ActorId)){
-    if(live==null||!live.Geometry.Contains(zdo.GetPosition(),5))return;
+    if(arena==null||!arena.Geometry.Contains(zdo.GetPosition(),5))return;
     Plugin.Instance.Wire.Request(new RiftRequest{Command="adopt",RunId=RunId,ActorId=ActorId,NetworkId=RiftWire.Identity(zdo)});
     if(!state.Enemies.Any(x=>x.Id==ActorId))return;
    }
@@ -137,7 +137,7 @@ internal sealed class RiftActor : MonoBehaviour {
     if(spawnOrigin==null||!view.IsOwner())return;
     var state=spawnOrigin.Resolve();if(state==null)return;
     // A summon's actor id is built from its own network identity. It inherits the run's stage,
-    // floor, attempt and difficulty factors.
+    // level, attempt and difficulty factors.
     zdo.Set("dr_run",state.Id);zdo.Set("dr_actor","summon:"+RiftWire.Identity(zdo));zdo.Set("dr_stage",state.Stage);zdo.Set("dr_floor",state.Level);zdo.Set("dr_attempt",state.Attempt);
     zdo.Set("dr_damage",StageCatalog.DamageFactor(state.Difficulty));zdo.Set("dr_health",StageCatalog.HealthFactor(state.Difficulty));zdo.Persistent=true;
    }
@@ -228,8 +228,8 @@ internal sealed class RiftActor : MonoBehaviour {
    var view=__instance.GetComponent<ZNetView>();if(!view||!view.IsValid())return;
    var zdo=view.GetZDO();var gate=zdo.GetString("dr_key_gate");if(gate.Length==0)return;
    // Item data carries the binding.
-   __instance.m_itemData.m_customData["dreadrifts.gate"]=gate;
-   __instance.m_itemData.m_customData["dreadrifts.grant"]=zdo.GetString("dr_key_grant");
+   __instance.m_itemData.m_customData[RiftAssets.GateKey]=gate;
+   __instance.m_itemData.m_customData[RiftAssets.GrantKey]=zdo.GetString("dr_key_grant");
   }
  }
 }

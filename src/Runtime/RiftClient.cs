@@ -5,7 +5,6 @@ using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using DreadRifts.Core;
-using Reply = DreadRifts.Runtime.RiftReply;
 
 namespace DreadRifts.Runtime
 {
@@ -160,7 +159,7 @@ namespace DreadRifts.Runtime
             }
         }
 
-        public void Receive(Reply reply) {
+        public void Receive(RiftReply reply) {
             if (reply.Error.Length>0) {
                 Notice=reply.Error;
                 if ((reply.Command=="circle" || reply.Command=="enter" || reply.Command=="open_gate" || reply.Command=="leave_gate") && Player.m_localPlayer)
@@ -196,7 +195,7 @@ namespace DreadRifts.Runtime
             if (reply.Run!=null && authoritativeState) {
                 // True only on a combat to intermission change of the same run; it moves a living
                 // member to the level-complete tab.
-                bool stageChanged=Run!=null && Run.Id==reply.Run.Id && Run.Phase==RunPhase.Combat && reply.Run.Phase==RunPhase.Intermission;
+                bool levelCompleted=Run!=null && Run.Id==reply.Run.Id && Run.Phase==RunPhase.Combat && reply.Run.Phase==RunPhase.Intermission;
                 bool combatEntered=reply.Run.Phase==RunPhase.Combat && (Run==null || Run.Id!=reply.Run.Id || Run.Phase!=RunPhase.Combat);
                 bool arenaChanged=Run==null || Run.ArenaId!=reply.Run.ArenaId || Run.Stage!=reply.Run.Stage;
                 Run=reply.Run;
@@ -219,7 +218,7 @@ namespace DreadRifts.Runtime
                 // state is dropped so the next tick rebuilds it.
                 if (!Run.HasCheckpoint || arenaChanged) { arenaReady=false; destination=null; checkpointToken=""; nextArenaUpdate=0f; }
                 if (combatEntered && InTrial) Close();
-                if (stageChanged && InTrial && !Own.Dead) Tab="complete_level";
+                if (levelCompleted && InTrial && !Own.Dead) Tab="complete_level";
             }
             Last=reply;
             switch (reply.Command) {
@@ -392,7 +391,7 @@ namespace DreadRifts.Runtime
             else batch.Skipped++;
             batch.ActiveId=""; batch.Active=null; Notice=QuickDepositProgress; return true;
         }
-        private void QuickDepositError(Reply reply) {
+        private void QuickDepositError(RiftReply reply) {
             var batch=quickDeposit;
             if (batch==null || reply.Id!=batch.ActiveId) return;
             batch.Skipped+=batch.Remaining.Count; batch.Remaining.Clear();

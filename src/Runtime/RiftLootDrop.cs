@@ -17,11 +17,11 @@ internal sealed class RiftLootDrop : MonoBehaviour {
  internal static void Attach(ItemDrop item){
   var view=item?item.GetComponent<ZNetView>():null;if(!view||!view.IsValid())return;
   var zdo=view.GetZDO();
-  // Only the owner tags, and only once. The round key joins run, stage, floor and attempt, for
+  // Only the owner tags, and only once. The round key joins run, stage, level and attempt, for
   // example "r1:2:3:1".
   if(zdo.GetString("dr_loot_id").Length==0&&Origin!=null&&view.IsOwner()){
    zdo.Set("dr_loot_id",Guid.NewGuid().ToString("N"));zdo.Set("dr_loot_run",Origin.RunId);
-   zdo.Set("dr_loot_round",Origin.RunId+":"+Origin.Stage+":"+Origin.Floor+":"+Origin.Attempt);
+   zdo.Set("dr_loot_round",Origin.RunId+":"+Origin.Stage+":"+Origin.Level+":"+Origin.Attempt);
    zdo.Set("dr_loot_actor",Origin.ActorId??"");zdo.Persistent=true;
   }
   if(zdo.GetString("dr_loot_id").Length==0)return;

@@ -6,17 +6,17 @@ namespace DreadRifts.Runtime
     internal sealed class RiftSpawnContext
     {
         internal string RunId, ActorId;
-        internal int Stage, Floor, Attempt;
+        internal int Stage, Level, Attempt;
 
         /// <summary>
         /// The server's run is tried first, then the client's. A context from an earlier attempt,
-        /// stage or floor, or from a run no longer in combat, resolves to null.
+        /// stage or level, or from a run no longer in combat, resolves to null.
         /// </summary>
         internal RunState Resolve()
         {
             if (!Plugin.Instance) return null;
             RunState run = Plugin.Instance.Server.FindRun(RunId) ?? Plugin.Instance.Client.Run;
-            return run != null && run.Id == RunId && run.Stage == Stage && run.Level == Floor && run.Attempt == Attempt && Expedition.IsCombat(run)
+            return run != null && run.Id == RunId && run.Stage == Stage && run.Level == Level && run.Attempt == Attempt && Expedition.IsCombat(run)
                 ? run : null;
         }
         internal static RiftSpawnContext FromActor(Character character)
@@ -27,7 +27,7 @@ namespace DreadRifts.Runtime
             var zdo = actor.View.GetZDO();
             // A missing key reads as 0, which usually fails the match in Resolve.
             return new RiftSpawnContext { RunId = actor.RunId, ActorId = actor.ActorId,
-                Stage = zdo.GetInt("dr_stage", 0), Floor = zdo.GetInt("dr_floor", 0), Attempt = zdo.GetInt("dr_attempt", 0)
+                Stage = zdo.GetInt("dr_stage", 0), Level = zdo.GetInt("dr_floor", 0), Attempt = zdo.GetInt("dr_attempt", 0)
             };
         }
     }
@@ -57,7 +57,7 @@ namespace DreadRifts.Runtime
             if (context == null || !view || !view.IsValid() || !view.IsOwner()) return;
             var zdo = view.GetZDO();
             zdo.Set("dr_spawn_run", context.RunId); zdo.Set("dr_spawn_stage", context.Stage);
-            zdo.Set("dr_spawn_floor", context.Floor); zdo.Set("dr_spawn_attempt", context.Attempt);
+            zdo.Set("dr_spawn_floor", context.Level); zdo.Set("dr_spawn_attempt", context.Attempt);
         }
         internal static RiftSpawnContext Read(Component effect)
         {
@@ -71,7 +71,7 @@ namespace DreadRifts.Runtime
             // An empty run id means the effect was never tagged.
             return run.Length == 0 ? null : new RiftSpawnContext
             {
-                RunId = run, Stage = zdo.GetInt("dr_spawn_stage", 0), Floor = zdo.GetInt("dr_spawn_floor", 0), Attempt = zdo.GetInt("dr_spawn_attempt", 0)
+                RunId = run, Stage = zdo.GetInt("dr_spawn_stage", 0), Level = zdo.GetInt("dr_spawn_floor", 0), Attempt = zdo.GetInt("dr_spawn_attempt", 0)
             };
         }
     }
