@@ -77,7 +77,7 @@ internal static class ArenaMusic
 		// Any change of run, stage or phase kind changes this key and forces a new track. Level 10
 		// of combat is the boss fight.
 		string nextSelection = run.Id + ":" + run.Stage + ":"
-			+ (run.Phase == RunPhase.Combat ? run.Level == 10 ? "boss" : "wave" : "rest");
+			+ (run.Phase == RunPhase.Combat ? run.Level == Expedition.LevelsPerStage ? "boss" : "wave" : "rest");
 		if (owner != manager || selection != nextSelection || track == null)
 		{
 			var all = AccessTools.Field(typeof(MusicMan), "m_music").GetValue(manager)
@@ -86,7 +86,7 @@ internal static class ArenaMusic
 			MusicMan.NamedMusic music = null;
 			if (run.Phase == RunPhase.Combat)
 			{
-				if (run.Level == 10)
+				if (run.Level == Expedition.LevelsPerStage)
 				{
 					GameObject prefab = ZNetScene.instance.GetPrefab(StageCatalog.Stages[run.Stage].BossPrefab);
 					Character boss = prefab ? prefab.GetComponent<Character>() : null;

@@ -55,7 +55,7 @@ internal sealed class ArenaReturnGate : UnityEngine.MonoBehaviour
 		root.transform.SetParent(arena.Geometry.Root.transform, false);
 		root.SetActive(false);
 		UnityEngine.GameObject gate = UnityEngine.Object.Instantiate(
-			PrefabManager.Instance.GetPrefab("DreadRifts_Gate"), PositionFor(site),
+			PrefabManager.Instance.GetPrefab(RiftAssets.Gate), PositionFor(site),
 			RotationFor(site), root.transform);
 		gate.name = "DreadRifts Arena Gate";
 

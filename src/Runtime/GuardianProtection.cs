@@ -15,7 +15,7 @@ namespace DreadRifts.Runtime {
             if (hit == null || ZDOMan.instance == null || hit.m_attacker.IsNone()) return false;
             ZDO zdo = ZDOMan.instance.GetZDO(hit.m_attacker);
             // A guardian must match the prefab hash and carry a non-empty dr_gate value.
-            return zdo != null && zdo.GetPrefab() == "DreadRifts_Guardian".GetStableHashCode() && zdo.GetString("dr_gate", "").Length > 0;
+            return zdo != null && zdo.GetPrefab() == RiftAssets.Guardian.GetStableHashCode() && zdo.GetString("dr_gate", "").Length > 0;
         }
 
         static void ProtectArea(Aoe area) {

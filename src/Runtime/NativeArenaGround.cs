@@ -36,7 +36,7 @@ namespace DreadRifts.Runtime
                     // restart can leave the physical object indexed but temporarily absent
                     // from that cache. Resolve the exact native ZDO/instance and let the
                     // native component restore its own transient references.
-                    var prefab = ((UnityEngine.Object)map.m_terrainCompilerPrefab).name.GetStableHashCode();
+                    var prefab = map.m_terrainCompilerPrefab.name.GetStableHashCode();
                     var zdo = RiftWire.NetworkObjects().FirstOrDefault(z =>
                         z.GetPrefab() == prefab && Vector3.Distance(z.GetPosition(), map.transform.position) < 1f);
                     if (zdo != null)

@@ -35,7 +35,7 @@ internal sealed class ArenaRuntime {
 		ArenaSite site = ArenaSites.Current(run);
 		if (site == null) return false;
 		// A saved layout is rejected when its version or biome does not match the current stage.
-		if (site.LayoutVersion != 1 || (int)site.Biome != (int)BiomeTerrain.StageBiome(run.Stage))
+		if (site.LayoutVersion != 1 || site.Biome != (int)BiomeTerrain.StageBiome(run.Stage))
 			throw new System.InvalidOperationException("Сохранённая арена не соответствует этапу.");
 		Vector3 origin = RiftWire.Vec(site.Origin);
 		BiomeArenaPlacement.Register(site);

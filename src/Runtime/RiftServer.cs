@@ -80,9 +80,9 @@ internal sealed class RiftServer
         {
             // A gate object that lost its id tag is re-tagged only when exactly one untagged gate
             // lies within 0.1 units of the saved position. With several candidates none is chosen.
-            if (objects.FirstOrDefault(x => x.GetPrefab() == "DreadRifts_Gate".GetStableHashCode() && x.GetString("dr_gate_id") == gate.Id) == null)
+            if (objects.FirstOrDefault(x => x.GetPrefab() == RiftAssets.Gate.GetStableHashCode() && x.GetString("dr_gate_id") == gate.Id) == null)
             {
-                ZDO[] candidates = [.. objects.Where(x => x.GetPrefab() == "DreadRifts_Gate".GetStableHashCode() && x.GetString("dr_gate_id").Length == 0 && Vector3.Distance(x.GetPosition(), RiftWire.Vec(gate.Position)) < 0.1f)];
+                ZDO[] candidates = [.. objects.Where(x => x.GetPrefab() == RiftAssets.Gate.GetStableHashCode() && x.GetString("dr_gate_id").Length == 0 && Vector3.Distance(x.GetPosition(), RiftWire.Vec(gate.Position)) < 0.1f)];
                 if (candidates.Length == 1) candidates[0].Set("dr_gate_id", gate.Id);
             }
             ZDO[] guardians = [.. objects.Where(x => x.GetString("dr_gate") == gate.Id && x.GetInt("dr_generation") == gate.GuardianGeneration)];
@@ -173,7 +173,7 @@ internal sealed class RiftServer
                 ItemPayload payload = DataCodec.Decode<ItemPayload>(payloadText);
                 // A payload whose prefab differs from the object's prefab throws instead of being
                 // recorded.
-                Expedition.Require(StringExtensionMethods.GetStableHashCode(payload.Prefab) == zdo.GetPrefab(), "Arena loot prefab changed.");
+                Expedition.Require(payload.Prefab.GetStableHashCode() == zdo.GetPrefab(), "Arena loot prefab changed.");
                 dirty |= RoundLoot.Record(run, id, round, RiftWire.Pos(zdo.GetPosition()), payload);
                 record = run.ArenaLoot.First(x => x.Id == id);
                 if (record.Stored) expired.Add(zdo);
@@ -197,7 +197,7 @@ internal sealed class RiftServer
                 if (!run.LootSettled) { run.LootSettled = true; dirty = true; }
                 // Finishing level 10 of the last stage turns Intermission into Complete, but only
                 // after the loot is settled.
-                if (run.Level == 10 && run.Stage + 1 == StageCatalog.Stages.Length && run.Phase == RunPhase.Intermission)
+                if (run.Level == Expedition.LevelsPerStage && run.Stage + 1 == StageCatalog.Stages.Length && run.Phase == RunPhase.Intermission)
                 {
                     run.Phase = RunPhase.Complete;
                     dirty = true;
@@ -248,12 +248,12 @@ internal sealed class RiftServer
             bool pending = HasPending(run);
             // Starting needs this stage's world boss. Advancing needs the next stage's boss only
             // when leaving level 10.
-            bool worldGateMet = wanted == CircleAction.Start ? WorldBoss(run.Stage) : run.Level < 10 || WorldBoss(run.Stage + 1);
-            bool availableById = run.LootSettled && !pending && worldGateMet;
+            bool worldGateMet = wanted == CircleAction.Start ? WorldBoss(run.Stage) : run.Level < Expedition.LevelsPerStage || WorldBoss(run.Stage + 1);
+            bool available = run.LootSettled && !pending && worldGateMet;
             // Messages take priority in this order: loot settling, pending transfers, world boss.
             // The message is empty when the circle is available.
             run.CircleMessage = !run.LootSettled ? "Добыча собирается на склад…" : pending ? "Завершается перенос предметов…" : !worldGateMet ? "Сначала победите босса этого этапа в обычном мире" : "";
-            CircleAction action = circle.Update(run, observations, now, availableById);
+            CircleAction action = circle.Update(run, observations, now, available);
             if (action == CircleAction.Start)
             {
                 Expedition.Begin(run, WorldBoss(run.Stage), now, StageCatalog.Waves(run.Level), Encounters.AltarHealthForParty(run));
@@ -392,7 +392,7 @@ internal sealed class RiftServer
                         BeginLootCollection(run);
                         // Level 10 rewards go to every player in BattleRoster, including players
                         // who have since left.
-                        if (run.Level == 10) foreach (long player in run.BattleRoster) Warehouse.GrantReward(run, player, RewardItems(run));
+                        if (run.Level == Expedition.LevelsPerStage) foreach (long player in run.BattleRoster) Warehouse.GrantReward(run, player, RewardItems(run));
                         Save();
                     }
                 }
@@ -415,26 +415,26 @@ internal sealed class RiftServer
             Expedition.Require(fault.Length == 0 && world != null, fault.Length > 0 ? fault : "Мир ещё загружается.");
             // These commands come from whoever owns the enemy object. They skip player
             // authentication and only require a host or ready peer as sender.
-            bool cosmetic = request.Command is "actor_dead" or "adopt" or "altar_hit";
-            long player = cosmetic ? 0 : Authenticate(sender);
-            if (cosmetic) Expedition.Require(sender == ZNet.GetUID() || ZNet.instance.GetPeer(sender)?.IsReady() == true, "Владелец противника не подключён.");
+            bool fromActorOwner = request.Command is "actor_dead" or "adopt" or "altar_hit";
+            long player = fromActorOwner ? 0 : Authenticate(sender);
+            if (fromActorOwner) Expedition.Require(sender == ZNet.GetUID() || ZNet.instance.GetPeer(sender)?.IsReady() == true, "Владелец противника не подключён.");
             else { sessions[sender] = player; PlayerPosition(sender); }
             if (request.Command == "hello")
             {
                 // The newest run where the player is present is rejoined. Without one, the hello
                 // reply carries no run.
-                RunState? run = world.Runs.LastOrDefault(x => x.Members.Any(m => m.PlayerId == player && m.Present));
-                if (run != null)
+                RunState? rejoined = world.Runs.LastOrDefault(x => x.Members.Any(m => m.PlayerId == player && m.Present));
+                if (rejoined != null)
                 {
-                    Member returning = Expedition.RequireMember(run, player);
+                    Member returning = Expedition.RequireMember(rejoined, player);
                     if (!returning.Connected)
                     {
-                        Expedition.Join(run, player, returning.Name, returning.ReturnPosition);
-                        if (!run.HasCheckpoint) PrepareArena(run);
+                        Expedition.Join(rejoined, player, returning.Name, returning.ReturnPosition);
+                        if (!rejoined.HasCheckpoint) PrepareArena(rejoined);
                         Save();
                     }
                 }
-                plugin.Wire.Reply(sender, View(run, player, "hello")); return;
+                plugin.Wire.Reply(sender, View(rejoined, player, "hello")); return;
             }
             if (request.Command is "gate_seen" or "gate_view" or "guardian" or "enter" or "open_gate" or "recover_gate" or "restart_gate")
             {
@@ -442,70 +442,70 @@ internal sealed class RiftServer
             }
             // A death with a gate id is a guardian death and needs no run.
             if (request.Command == "actor_dead" && request.GateId.Length > 0) { GuardianDeath(sender, request); return; }
-            RunState? run2 = FindRun(request.RunId);
-            Expedition.Require(run2 != null, "Экспедиция не найдена.");
-            Member? memberObject = cosmetic ? null : Expedition.RequireMember(run2!, player);
+            RunState? run = FindRun(request.RunId);
+            Expedition.Require(run != null, "Экспедиция не найдена.");
+            Member? memberObject = fromActorOwner ? null : Expedition.RequireMember(run!, player);
             if (request.Command == "adopt")
             {
-                Expedition.Require(run2!.Phase == RunPhase.Combat, "Призыв вне боя.");
+                Expedition.Require(run!.Phase == RunPhase.Combat, "Призыв вне боя.");
                 ZDO? summon = RiftWire.Find(request.NetworkId);
                 // A summon is adopted only if the sender owns it, it is tagged with this run's
                 // stage, floor and attempt, its actor id is "summon:" plus its network id, and it
                 // stands within 5 of the arena.
-                Expedition.Require(summon != null && summon.GetOwner() == sender && summon.GetString("dr_run") == run2.Id && summon.GetInt("dr_stage") == run2.Stage && summon.GetInt("dr_floor") == run2.Level && summon.GetInt("dr_attempt") == run2.Attempt && request.ActorId == "summon:" + request.NetworkId && ArenaRuntime.Ensure(run2).Geometry.Contains(summon.GetPosition(), 5), "Неверный призванный противник.");
+                Expedition.Require(summon != null && summon.GetOwner() == sender && summon.GetString("dr_run") == run.Id && summon.GetInt("dr_stage") == run.Stage && summon.GetInt("dr_floor") == run.Level && summon.GetInt("dr_attempt") == run.Attempt && request.ActorId == "summon:" + request.NetworkId && ArenaRuntime.Ensure(run).Geometry.Contains(summon.GetPosition(), 5), "Неверный призванный противник.");
                 GameObject? prefab = ZNetScene.instance.GetPrefab(summon!.GetPrefab());
                 Expedition.Require(prefab && prefab.GetComponent<Character>() && !prefab.GetComponent<Player>(), "Неизвестный призыв.");
                 // Adopting the same summon again changes nothing.
-                if (!run2.Enemies.Any(x => x.Id == request.ActorId)) { run2.Enemies.Add(new EnemyRecord { Id = request.ActorId, NetworkId = request.NetworkId, Prefab = prefab!.name, Wave = run2.CurrentWave }); Save(); }
+                if (!run.Enemies.Any(x => x.Id == request.ActorId)) { run.Enemies.Add(new EnemyRecord { Id = request.ActorId, NetworkId = request.NetworkId, Prefab = prefab!.name, Wave = run.CurrentWave }); Save(); }
                 return;
             }
-            if (request.Command == "view") { plugin.Wire.Reply(sender, View(run2, player, "view")); return; }
-            if (request.Command == "circle_presence") { ReceiveCirclePresence(run2!, memberObject!, request); return; }
+            if (request.Command == "view") { plugin.Wire.Reply(sender, View(run, player, "view")); return; }
+            if (request.Command == "circle_presence") { ReceiveCirclePresence(run!, memberObject!, request); return; }
             // Readiness comes only from circle presence, so these commands are always refused.
             if (request.Command is "ready" or "advance" or "circle") throw new InvalidOperationException("Для готовности оставайтесь всем отрядом в круге.");
             if (request.Command is "leave_gate" or "leave")
             {
-                if (request.Command == "leave_gate") Expedition.Require(memberObject!.Present && run2!.HasCheckpoint && ArenaReturnGate.Contains(ArenaSites.Current(run2), RequireLiveGatePosition(sender)), "Для выхода зайдите внутрь врат за точкой появления.");
-                if (run2!.HasCheckpoint) RequirePresent(run2, memberObject!, sender);
-                else Expedition.Require(memberObject!.Present && !Expedition.IsCombat(run2), "Дождитесь загрузки текущего боя.");
+                if (request.Command == "leave_gate") Expedition.Require(memberObject!.Present && run!.HasCheckpoint && ArenaReturnGate.Contains(ArenaSites.Current(run), RequireLiveGatePosition(sender)), "Для выхода зайдите внутрь врат за точкой появления.");
+                if (run!.HasCheckpoint) RequirePresent(run, memberObject!, sender);
+                else Expedition.Require(memberObject!.Present && !Expedition.IsCombat(run), "Дождитесь загрузки текущего боя.");
                 // Leaving is refused while dead or while this player has a prepared transfer.
-                Expedition.Require(!memberObject!.Dead && !HasPending(run2, player), "Дождитесь возрождения и завершения переноса предметов.");
-                Expedition.Leave(run2, player);
+                Expedition.Require(!memberObject!.Dead && !HasPending(run, player), "Дождитесь возрождения и завершения переноса предметов.");
+                Expedition.Leave(run, player);
                 Save();
-                RiftReply left = View(run2, player, "leave");
+                RiftReply left = View(run, player, "leave");
                 left.Destination = memberObject.ReturnPosition.Copy();
                 plugin.Wire.Reply(sender, left);
                 return;
             }
             // A run that fails on this death loses all its actors, and its arena is prepared
             // again.
-            if (request.Command == "death") { Expedition.Require(memberObject!.Present, "Персонаж не в экспедиции."); if (Expedition.RecordDeath(run2!, player, RiftWire.Now)) { Save(); if (run2!.Phase == RunPhase.Failed) { RemoveActors(run2); PrepareArena(run2); Save(); } } plugin.Wire.Reply(sender, View(run2!, player, request.Command)); return; }
-            if (request.Command == "respawn") { RequirePresent(run2!, memberObject!, sender); if (memberObject!.Dead) { Expedition.ConfirmRespawn(run2!, player, RiftWire.Now); Save(); } plugin.Wire.Reply(sender, View(run2!, player, request.Command)); return; }
-            if (request.Command == "actor_dead") { ActorDeath(sender, run2!, request); return; }
+            if (request.Command == "death") { Expedition.Require(memberObject!.Present, "Персонаж не в экспедиции."); if (Expedition.RecordDeath(run!, player, RiftWire.Now)) { Save(); if (run!.Phase == RunPhase.Failed) { RemoveActors(run); PrepareArena(run); Save(); } } plugin.Wire.Reply(sender, View(run!, player, request.Command)); return; }
+            if (request.Command == "respawn") { RequirePresent(run!, memberObject!, sender); if (memberObject!.Dead) { Expedition.ConfirmRespawn(run!, player, RiftWire.Now); Save(); } plugin.Wire.Reply(sender, View(run!, player, request.Command)); return; }
+            if (request.Command == "actor_dead") { ActorDeath(sender, run!, request); return; }
             // Damage must be a number between 0 and 100000, both excluded, and counts once per hit
             // id. Altar health stops at 0, and reaching it fails the run.
-            if (request.Command == "altar_hit") { RequireActorOwner(sender, run2!, request); Expedition.Require(run2!.Phase == RunPhase.Combat && Expedition.Objective(run2.Level) == ObjectiveKind.Defend, "Алтарь сейчас не является целью."); Expedition.Require(request.Amount > 0f && request.Amount < 100000f && !float.IsNaN(request.Amount), "Некорректный урон."); if (!altarHits.ContainsKey(request.Id)) { altarHits[request.Id] = RiftWire.Now; run2.AltarHealth = Math.Max(0, run2.AltarHealth - request.Amount); if (run2.AltarHealth <= 0) { Expedition.Fail(run2); Save(); RemoveActors(run2); PrepareArena(run2); } Save(); } return; }
-            if (request.Command == "repair") { RequirePresent(run2!, memberObject!, sender); Expedition.RequireWarehouseAccess(run2!, player, false); Expedition.Require(!memberObject.Dead, "Дождитесь возрождения."); plugin.Wire.Reply(sender, View(run2, player, "repair")); return; }
-            if (request.Command == "bank") { SendBank(sender, run2!, player, request.Page, request.Flag, request.Id); return; }
+            if (request.Command == "altar_hit") { RequireActorOwner(sender, run!, request); Expedition.Require(run!.Phase == RunPhase.Combat && Expedition.Objective(run.Level) == ObjectiveKind.Defend, "Алтарь сейчас не является целью."); Expedition.Require(request.Amount > 0f && request.Amount < 100000f && !float.IsNaN(request.Amount), "Некорректный урон."); if (!altarHits.ContainsKey(request.Id)) { altarHits[request.Id] = RiftWire.Now; run.AltarHealth = Math.Max(0, run.AltarHealth - request.Amount); if (run.AltarHealth <= 0) { Expedition.Fail(run); Save(); RemoveActors(run); PrepareArena(run); } Save(); } return; }
+            if (request.Command == "repair") { RequirePresent(run!, memberObject!, sender); Expedition.RequireWarehouseAccess(run!, player, false); Expedition.Require(!memberObject.Dead, "Дождитесь возрождения."); plugin.Wire.Reply(sender, View(run, player, "repair")); return; }
+            if (request.Command == "bank") { SendBank(sender, run!, player, request.Page, request.Flag, request.Id); return; }
             if (request.Command == "deposit")
             {
-                RequireServiceAccess(run2!, memberObject!, sender);
+                RequireServiceAccess(run!, memberObject!, sender);
                 // Gate keys cannot be deposited.
                 Expedition.Require(!RiftAssets.IsGateKey(NativeItems.Decode(request.Item)), "Ключ врат остаётся при вас для повторного входа.");
-                Transfer transfer = Warehouse.PrepareDeposit(run2!, player, request.Id, request.Item, RiftWire.Now);
+                Transfer transfer = Warehouse.PrepareDeposit(run!, player, request.Id, request.Item, RiftWire.Now);
                 // A prepared deposit clears the member's ready flag.
                 if (transfer.Phase == TransferPhase.Prepared) memberObject!.Ready = false;
-                Save(); ReplyTransfer(sender, run2!, player, transfer); return;
+                Save(); ReplyTransfer(sender, run!, player, transfer); return;
             }
             if (request.Command == "withdraw")
             {
-                RequireServiceAccess(run2!, memberObject!, sender);
-                Transfer transfer = Warehouse.PrepareWithdrawal(run2!, player, request.Id, request.EntryId, RiftWire.Now, request.RewardId);
-                Save(); ReplyTransfer(sender, run2!, player, transfer); return;
+                RequireServiceAccess(run!, memberObject!, sender);
+                Transfer transfer = Warehouse.PrepareWithdrawal(run!, player, request.Id, request.EntryId, RiftWire.Now, request.RewardId);
+                Save(); ReplyTransfer(sender, run!, player, transfer); return;
             }
-            if (request.Command == "commit") { Transfer transfer = Warehouse.Commit(run2!, player, request.Id); Save(); ReplyTransfer(sender, run2!, player, transfer); return; }
+            if (request.Command == "commit") { Transfer transfer = Warehouse.Commit(run!, player, request.Id); Save(); ReplyTransfer(sender, run!, player, transfer); return; }
             // Single throws when no transfer has this id.
-            if (request.Command == "cancel") { Warehouse.CancelUnapplied(run2!, player, request.Id); Save(); ReplyTransfer(sender, run2!, player, run2!.Transfers.Single(x => x.Id == request.Id)); return; }
+            if (request.Command == "cancel") { Warehouse.CancelUnapplied(run!, player, request.Id); Save(); ReplyTransfer(sender, run!, player, run!.Transfers.Single(x => x.Id == request.Id)); return; }
             throw new InvalidOperationException("Неизвестное действие экспедиции.");
         }
         catch (Exception exception) { plugin.Wire.Reply(sender, new RiftReply { Command = request.Command, Id = request.Id, Error = exception.Message }); if (exception is not InvalidOperationException) plugin.Fail(exception); }
@@ -513,7 +513,7 @@ internal sealed class RiftServer
     private void GateRequest(long sender, long player, RiftRequest request)
     {
         ZDO gateZdo = RiftWire.FindGate(request.GateId) ?? throw new InvalidOperationException("Врата не найдены.");
-        Expedition.Require(gateZdo.GetPrefab() == "DreadRifts_Gate".GetStableHashCode(), "Врата не найдены.");
+        Expedition.Require(gateZdo.GetPrefab() == RiftAssets.Gate.GetStableHashCode(), "Врата не найдены.");
         // Every gate command requires the sender within 30 of the gate; open_gate further requires
         // 12.
         Expedition.Require(Vector3.Distance(PlayerPosition(sender), gateZdo.GetPosition()) <= 30, "Подойдите к вратам.");
@@ -624,7 +624,7 @@ internal sealed class RiftServer
         ItemDrop.ItemData item = NativeItems.Decode(request.Item);
         // The key must name this gate and one of its grants. Only the host's own key is also
         // checked in the inventory.
-        Expedition.Require(RiftAssets.IsGateKey(item) && item.m_customData.TryGetValue("dreadrifts.gate", out string key) && key == gate.Id && item.m_customData.TryGetValue("dreadrifts.grant", out string grant) && gate.KeyGrants.Any(x => x.Id == grant && x.GateId == gate.Id), "Нужен ключ, выпавший у этих врат.");
+        Expedition.Require(RiftAssets.IsGateKey(item) && item.m_customData.TryGetValue(RiftAssets.GateKey, out string key) && key == gate.Id && item.m_customData.TryGetValue(RiftAssets.GrantKey, out string grant) && gate.KeyGrants.Any(x => x.Id == grant && x.GateId == gate.Id), "Нужен ключ, выпавший у этих врат.");
         if (sender == ZNet.GetUID()) Expedition.Require(RiftAssets.HasKey(Player.m_localPlayer, gate.Id), "Ключ должен быть у персонажа.");
     }
     private void EnsureGuardian(GateState gate, ZDO gateZdo)
@@ -634,7 +634,7 @@ internal sealed class RiftServer
         if (RiftWire.Now < gate.GuardianSpawnAtMs) return;
         Vector3 forward = gateZdo.GetRotation() * Vector3.forward;
         Vector3 position = gateZdo.GetPosition() + forward * 8f + Vector3.up;
-        ZDO zdo = CreateNetworkObject("DreadRifts_Guardian", position);
+        ZDO zdo = CreateNetworkObject(RiftAssets.Guardian, position);
         zdo.Set("dr_gate", gate.Id);
         zdo.Set("dr_generation", gate.GuardianGeneration);
         zdo.Set("dr_damage", .45f);
@@ -647,10 +647,10 @@ internal sealed class RiftServer
     private void GuardianDeath(long sender, RiftRequest request)
     {
         GateState gate = world!.Gates.FirstOrDefault(x => x.Id == request.GateId) ?? throw new InvalidOperationException("Неизвестные врата.");
-        string normalizedDeath = gate.Id + ":" + request.Number;
+        string deathId = gate.Id + ":" + request.Number;
         // Each guardian death number is processed once per gate. Repeats skip straight to the key
         // loop and the acknowledgement.
-        if (!gate.IssuedGuardianDeaths.Contains(normalizedDeath))
+        if (!gate.IssuedGuardianDeaths.Contains(deathId))
         {
             ZDO zdo = RiftWire.Find(request.NetworkId)!;
             Expedition.Require(zdo != null && zdo.GetOwner() == sender && zdo.GetString("dr_gate") == gate.Id, "Неверный владелец хранителя.");
@@ -665,7 +665,7 @@ internal sealed class RiftServer
         // resend.
         foreach (KeyGrant grant in gate.KeyGrants.Where(x => !x.SpawnConfirmed).ToArray())
         {
-            ZDO key = CreateNetworkObject("DreadRifts_Key", RiftWire.Vec(gate.Position) + Vector3.up * 1.5f);
+            ZDO key = CreateNetworkObject(RiftAssets.Key, RiftWire.Vec(gate.Position) + Vector3.up * 1.5f);
             key.Set("dr_key_gate", gate.Id);
             key.Set("dr_key_grant", grant.Id);
             Gates.ConfirmKeySpawn(gate, grant.Id, RiftWire.Identity(key));
@@ -713,7 +713,7 @@ internal sealed class RiftServer
             if (site == null) { if (run.ArenaStatus.Length == 0) run.ArenaStatus = "Подбираем площадку: " + StageCatalog.Stages[run.Stage].NameRu + "…"; return false; }
             run.ArenaStatus = "Подготавливаем арену: " + StageCatalog.Stages[run.Stage].NameRu + "…";
             // A ready site with a ready circle clears the status without saving.
-            bool construction = site.Ready && site.ReadyCircle != null;
+            bool built = site.Ready && site.ReadyCircle != null;
             if (!ArenaRuntime.TryEnsure(run, out ArenaRuntime? arena)) return false;
             if (!arena.CheckpointSupported()) return false;
             if (!run.HasCheckpoint)
@@ -731,7 +731,7 @@ internal sealed class RiftServer
                 run.ArenaStatus = "";
                 Save();
             }
-            else if (!construction) { run.ArenaStatus = ""; Save(); }
+            else if (!built) { run.ArenaStatus = ""; Save(); }
             else { run.ArenaStatus = ""; }
             // True only when the arena runtime exists and supports a checkpoint.
             return true;
@@ -814,7 +814,7 @@ internal sealed class RiftServer
     private void RemoveActors(RunState run)
     {
         // Removes every object tagged with the run, including those carrying only dr_spawn_run.
-        foreach (ZDO zdo in ((Dictionary<ZDOID, ZDO>)AccessTools.Field(typeof(ZDOMan), "m_objectsByID").GetValue(ZDOMan.instance)).Values.Where(x => x.GetString("dr_run") == run.Id || x.GetString("dr_spawn_run") == run.Id).ToArray())
+        foreach (ZDO zdo in RiftWire.NetworkObjects().Where(x => x.GetString("dr_run") == run.Id || x.GetString("dr_spawn_run") == run.Id).ToArray())
             RemoveNetworkObject(zdo);
     }
     private static void RemoveNetworkObject(ZDO zdo)

@@ -281,8 +281,8 @@ internal sealed class RiftUI
 
         Button(client.QuickDepositActive ? "Перенос добычи…" : "Сложить добычу", -179, -65, 300, client.DepositLoot, !client.TransferBusy);
         // At level 10 this button opens the personal rewards instead of the shared store.
-        Button(run.Level == 10 ? "Личная награда" : "Открыть склад", 179, -65, 300,
-            () => client.Bank(run.Level == 10));
+        Button(run.Level == Expedition.LevelsPerStage ? "Личная награда" : "Открыть склад", 179, -65, 300,
+            () => client.Bank(run.Level == Expedition.LevelsPerStage));
         Button("Ремонт", -260, -131, 150, () => client.Send("repair"));
         Button("Вернуться к арене", 0, -131, 240, client.Close);
         Button("К вратам", 260, -131, 150, () => client.Station("exit"));
@@ -298,7 +298,7 @@ internal sealed class RiftUI
         }
 
         Text($"{StageCatalog.Stages[run.Stage].NameRu} · уровень {run.Level} из 10", 0, 160, 22, Pale, 680, 42, TextAnchor.MiddleCenter);
-        var objective = Expedition.Objective(run.Level) == ObjectiveKind.Defend ? "Защита алтаря от волн" : run.Level == 10 ? "Босс и противники его биома" : "Зачистка и элитные противники";
+        var objective = Expedition.Objective(run.Level) == ObjectiveKind.Defend ? "Защита алтаря от волн" : run.Level == Expedition.LevelsPerStage ? "Босс и противники его биома" : "Зачистка и элитные противники";
         Text($"{objective} · {DifficultyName(run.Difficulty)}", 0, 113, 18, Violet, 680, 40, TextAnchor.MiddleCenter);
         // This keeps rosterPage valid after members leave. With 13 members the last page is
         // (13-1)/6 = 2. With none, (0-1)/6 truncates to 0.

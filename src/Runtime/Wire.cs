@@ -68,7 +68,7 @@ namespace DreadRifts.Runtime {
       return ((Dictionary<ZDOID,ZDO>)AccessTools.Field(typeof(ZDOMan),"m_objectsByID").GetValue(manager)).Values;
     }
     public static ZDO FindGate(string id){
-      int prefab="DreadRifts_Gate".GetStableHashCode();
+      int prefab=RiftAssets.Gate.GetStableHashCode();
       var stamped=string.IsNullOrEmpty(id)?null:NetworkObjects().FirstOrDefault(x=>x.GetPrefab()==prefab&&x.GetString("dr_gate_id","")==id);
       if(stamped!=null)return stamped;
       ZDO zdo=Find(id);
