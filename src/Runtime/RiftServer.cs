@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using DreadRifts.Core;
-using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 namespace DreadRifts.Runtime;
